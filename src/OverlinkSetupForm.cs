@@ -74,7 +74,6 @@ internal sealed class OverlinkSetupForm : Form {
         install.Size = new Size(96, 38);
         install.Click += delegate { Install(); };
         Controls.Add(install);
-        AcceptButton = install;
 
         cancel.Text = "Vazgeç";
         cancel.FlatStyle = FlatStyle.Flat;

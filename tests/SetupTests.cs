@@ -11,7 +11,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The README's test command points HOME at a test folder: Mono derives the registry and the
+// test.runsettings points HOME at a test folder: Mono derives the registry and the
 // special folders from it.
 public class SetupTests {
     private static byte[] PayloadExe() {
