@@ -64,7 +64,7 @@ public class SetupTests {
         // command line, once it has one.
         Process started = null;
         SpinWait.SpinUntil(() => (started = Process.GetProcesses().FirstOrDefault(p => !running.Contains(p.Id) && CommandLine(p).Contains(exe))) != null, 10000);
-        Process.GetProcessById(started.Id).Kill();
+        started.Kill();
 
         Assert.Equal("v2", File.ReadAllText(Path.Combine(dir, "data", "readme.txt")));
         string uninstaller = Path.Combine(dir, OverlinkUninstall.UninstallerName);
