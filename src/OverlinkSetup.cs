@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -39,18 +37,17 @@ internal static class OverlinkSetup {
         }
     }
 
-    [STAThread]
-    internal static System.Drawing.Image LoadLogo(int width, int height) {
+    internal static Image LoadLogo(int width, int height) {
         try {
             byte[] iconData = LargestIconFrame("OVERLINK_icon.ico", Math.Max(width, height));
             if (iconData != null) {
                 using (MemoryStream stream = new MemoryStream(iconData)) {
-                    using (System.Drawing.Image source = System.Drawing.Image.FromStream(stream)) {
+                    using (Image source = Image.FromStream(stream)) {
                         Bitmap bitmap = new Bitmap(width, height);
                         using (Graphics g = Graphics.FromImage(bitmap)) {
-                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                            g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                            g.SmoothingMode = SmoothingMode.HighQuality;
                             g.DrawImage(source, new Rectangle(0, 0, width, height));
                         }
                         return bitmap;
@@ -71,12 +68,9 @@ internal static class OverlinkSetup {
         byte[] data;
         using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)) {
             if (input == null) return null;
-            MemoryStream buffer = new MemoryStream();
-            try {
+            using (MemoryStream buffer = new MemoryStream()) {
                 input.CopyTo(buffer);
                 data = buffer.ToArray();
-            } finally {
-                if (buffer != null) ((IDisposable)buffer).Dispose();
             }
         }
         // Shorter than the 6-byte ICO header means there is no frame to read.
