@@ -13,10 +13,10 @@ internal static class OverlinkSetup {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         try {
-            bool payload = Assembly.GetExecutingAssembly().GetManifestResourceInfo("OVERLINK_payload.zip") != null;
+            bool hasPayload = Assembly.GetExecutingAssembly().GetManifestResourceInfo("OVERLINK_payload.zip") != null;
             // With no arguments and no embedded payload, this executable is the copied
             // uninstaller, so it opens the uninstall dialog.
-            if ((args.Length == 1 && args[0] == "--uninstall") || (args.Length == 0 && !payload)) {
+            if ((args.Length == 1 && args[0] == "--uninstall") || (args.Length == 0 && !hasPayload)) {
                 Application.Run(new OverlinkUninstallForm());
                 return 0;
             }
@@ -39,7 +39,7 @@ internal static class OverlinkSetup {
 
     internal static Image LoadLogo(int width, int height) {
         try {
-            byte[] iconData = LargestIconFrame("OVERLINK_icon.ico", Math.Max(width, height));
+            byte[] iconData = BestIconFrame("OVERLINK_icon.ico", Math.Max(width, height));
             if (iconData != null) {
                 using (MemoryStream stream = new MemoryStream(iconData)) {
                     using (Image source = Image.FromStream(stream)) {
@@ -64,7 +64,7 @@ internal static class OverlinkSetup {
         }
     }
 
-    private static byte[] LargestIconFrame(string resourceName, int minimumSize) {
+    private static byte[] BestIconFrame(string resourceName, int minimumSize) {
         byte[] data;
         using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)) {
             if (input == null) return null;
